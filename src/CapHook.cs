@@ -10,4 +10,11 @@ static class CapHook
     /// </summary>
     private static readonly AccessTools.FieldRef<SEMan, Character> CharacterOf
         = AccessTools.FieldRefAccess<SEMan, Character>("m_character");
+
+    /// <summary>Only the local player's own skills count lower.</summary>
+    private static void Postfix(SEMan __instance, Skills.SkillType skill, ref float level)
+    {
+        if (CharacterOf(__instance) == Player.m_localPlayer)
+            level = RecordClient.Table.Lower((int)skill, level);
+    }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 
@@ -20,6 +21,25 @@ static class HeldEffect
 
     /// <summary>Start counting again at the next chance instead of waiting out the interval.</summary>
     public static void Refresh() => _nextCount = 0f;
+
+    /// <summary>Counts now and then, but checks the setting on every call, so turning it off hides the icon at once.</summary>
+    private static void Postfix(SEMan __instance, List<StatusEffect> effects)
+    {
+        if (CharacterOf(__instance) is not Player player || player != Player.m_localPlayer)
+            return;
+        if (Time.time >= _nextCount)
+        {
+            _nextCount = Time.time + CountEvery;
+            _held = RecordClient.Lowered(player).Count;
+        }
+        if (!Plugin.ShowEffectIcon || _held <= 0)
+            return;
+        var icon = Icon(player);
+        if (icon == null)
+            return;
+        icon.Held = _held;
+        effects.Add(icon);
+    }
 
     internal static KinsmenIcon IconFor(Player player) => Icon(player);
 
