@@ -131,7 +131,8 @@ internal static class RecordClient
         var player = Player.m_localPlayer;
         if (player == null || !Table.Holds)
             return Table.Exempt ? Words.Exempt : Words.NoCaps;
-        var levels = player.GetSkills().GetSkillList().ToDictionary(s => (int)s.m_info.m_skill, s => s.m_level);
+        // The character's own entry holds the true levels the server has.
+        var levels = _record.Find(player.GetPlayerID())?.Levels ?? new Dictionary<int, float>();
         return string.Join("\n", Table.Capped.OrderBy(id => id).Select(id =>
             Words.CapLine(Name((Skills.SkillType)id), Table.Cap(id, levels.GetValueOrDefault(id)))));
     }
