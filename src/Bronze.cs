@@ -25,9 +25,9 @@ namespace Kinsmen
                 // Any pixel whose lifted lightness passes 255 comes out as full light bronze.
                 var t = Math.Min(255f, lit) / 255f;
                 for (var c = 0; c < 3; c++)
-                    pixels[i + c] = (byte)Math.Round((double)(t < 0.5f
+                    pixels[i + c] = (byte)Math.Round(t < 0.5f
                         ? Dark[c] + (Middle[c] - Dark[c]) * (t / 0.5f)
-                        : Middle[c] + (Light[c] - Middle[c]) * ((t - 0.5f) / 0.5f)));
+                        : Middle[c] + (Light[c] - Middle[c]) * ((t - 0.5f) / 0.5f));
             }
         }
     }

@@ -53,7 +53,7 @@ static class HeldEffect
             return _icon;
         var art = KnotIcon.Make();
         if (art == null)
-            foreach (var entry in ((Character)player).GetSkills().m_skills)
+            foreach (var entry in player.GetSkills().m_skills)
                 if (entry.m_skill == Skills.SkillType.Blocking)
                     art = entry.m_icon;
         if (art == null)
