@@ -153,8 +153,8 @@ namespace Kinsmen
             Log.LogWarning("Kinsmen, " + place + ": " + failure);
         }
 
-        internal static readonly System.Collections.Generic.Dictionary<string, Action<Terminal.ConsoleEventArgs>> CommandWords =
-            new System.Collections.Generic.Dictionary<string, Action<Terminal.ConsoleEventArgs>>(StringComparer.OrdinalIgnoreCase);
+        internal static readonly Dictionary<string, Action<Terminal.ConsoleEventArgs>> CommandWords =
+            new Dictionary<string, Action<Terminal.ConsoleEventArgs>>(StringComparer.OrdinalIgnoreCase);
 
         private static void RegisterCommand()
         {
