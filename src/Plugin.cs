@@ -211,7 +211,7 @@ namespace Kinsmen
     // The record of every character's true levels, written to and read from text.
     internal sealed class Record
     {
-        private const string Header = "kinsmen record 1";
+        internal const string Header = "kinsmen record 1";
         private static readonly char[] Between = { ';' };
 
         /// <summary>

@@ -36,8 +36,7 @@ static class RecordMessages
         _record = Record.Read(text, out var problems);
         foreach (var problem in problems)
             Plugin.Log.LogWarning("Kinsmen, the record file " + FilePath + ": " + problem);
-        // An empty record writes just its first line, the one every record file starts with.
-        _writable = text.Length == 0 || text.Replace("\r", "").Split('\n')[0] + "\n" == new Record().Write();
+        _writable = text.Length == 0 || text.Replace("\r", "").Split('\n')[0] == Record.Header;
         if (!_writable)
             Plugin.Log.LogWarning("Kinsmen leaves " + FilePath + " alone and keeps this session's record in memory only.");
         rpc.Register<ZPackage>(Levels, OnLevels);
